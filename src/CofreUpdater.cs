@@ -262,7 +262,7 @@ namespace Launcher
             return catalog;
         }
 
-        private static HttpWebRequest Request(Uri feed, String file)
+        internal static HttpWebRequest Request(Uri feed, String file)
         {
             if (!feed.AbsoluteUri.EndsWith("/") || (feed.Scheme != "https" && (feed.Scheme != "http" || !feed.IsLoopback)))
                 throw new UpdateException("Endpoint de atualizacao invalido.");
@@ -276,7 +276,7 @@ namespace Launcher
             return request;
         }
 
-        private static Byte[] DownloadBytes(Uri feed, String file, Int32 maximum)
+        internal static Byte[] DownloadBytes(Uri feed, String file, Int32 maximum)
         {
             using (HttpWebResponse response = (HttpWebResponse)Request(feed, file).GetResponse())
             using (Stream source = response.GetResponseStream())

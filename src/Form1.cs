@@ -409,7 +409,7 @@ namespace Launcher
         /// <summary>Lê a versão gravada em version.dat; 0 se o arquivo não existe ou não é legível.</summary>
         private decimal LerVersaoLocal()
         {
-            string file = Path.Combine(Root, "game\\update\\version.dat");
+            string file = Path.Combine(Root, "game/update/version.dat");
             try
             {
                 if (!File.Exists(file))

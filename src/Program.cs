@@ -144,7 +144,7 @@ namespace Launcher
         private static extern bool CloseHandle(IntPtr h);
 
         // o caminho do .exe de um processo, sem adivinhar o nome
-        private static string CaminhoDoProcesso(int pid)
+        internal static string CaminhoDoProcesso(int pid)
         {
             IntPtr h = OpenProcess(0x1000 /*PROCESS_QUERY_LIMITED_INFORMATION*/, false, pid);
             if (h == IntPtr.Zero) return null; // processo já fechou
@@ -250,7 +250,7 @@ namespace Launcher
         {
             try
             {
-                string pasta = Path.Combine(raiz, @"game\update");
+                string pasta = Path.Combine(raiz, "game/update");
                 Directory.CreateDirectory(pasta);
                 string arq = Path.Combine(pasta, "launcher.log");
                 try
@@ -264,7 +264,7 @@ namespace Launcher
                 }
                 catch { }
                 _arquivo = arq;
-                Escrever("=== launcher v" + Updater.LauncherVersion + " iniciado ===");
+                Escrever("=== launcher v" + Atualizador.LauncherVersion + " iniciado ===");
             }
             catch { _arquivo = null; }
         }
