@@ -52,7 +52,7 @@ namespace Launcher.Tests
             return Process.Start(new ProcessStartInfo(exe, argumentos) { WorkingDirectory = pasta, UseShellExecute = false });
         }
 
-        /* um site com o cofre em cofre/: game.exe e packs de conteudo dado */
+        /* um arquivo de tamanho e conteudo dados, criando a pasta */
         public static void Arquivo(string pasta, string nome, int tamanho, byte valor)
         {
             string caminho = Path.Combine(pasta, nome);
