@@ -332,7 +332,7 @@ namespace Launcher
                 System.Globalization.CultureInfo.InvariantCulture, out lv))
                 return false;
             /* Same version: acknowledged, nothing to switch to. */
-            if (lv <= 19)
+            if (lv <= Atualizador.LauncherVersion)
             {
                 Atualizador.LimparMarcadorDeTroca(Root);
                 return false;
@@ -366,7 +366,7 @@ namespace Launcher
                 estado.Fase = Fase.Atualizando;
                 estado.Status = "ATUALIZANDO O LAUNCHER";
                 estado.Percent = 0;
-                Diario.Escrever("launcher: baixando " + lfile + " (v" + 19 + " -> v" + lv + ")");
+                Diario.Escrever("launcher: baixando " + lfile + " (v" + Atualizador.LauncherVersion + " -> v" + lv + ")");
                 Atualizador.BaixarZipDoLauncher(lfile, zipTmp, p => { if (p >= 0) estado.Percent = p; });
 
                 estado.Percent = -1;
