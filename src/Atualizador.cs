@@ -131,7 +131,7 @@ namespace Launcher
         /// <summary>Esvazia game/update/_novo e poe nela os arquivos do zip (todos na raiz do zip, Launcher.exe entre eles).</summary>
         public static String PrepararTrocaDoLauncher(String zip, String root)
         {
-            string caixa = Path.GetFullPath(Path.Combine(root, "game/update/_novo"));
+            string pastaNova = Path.GetFullPath(Path.Combine(root, "game/update/_novo"));
             using (ZipArchive pacote = ZipFile.OpenRead(zip))
             {
                 foreach (ZipArchiveEntry entrada in pacote.Entries)
@@ -139,22 +139,22 @@ namespace Launcher
                         throw new UpdateException("Pacote do launcher com caminho invalido: " + entrada.FullName);
                 if (!pacote.Entries.Any(e => String.Equals(e.FullName, "Launcher.exe", StringComparison.OrdinalIgnoreCase)))
                     throw new UpdateException("Pacote do launcher sem Launcher.exe.");
-                if (Directory.Exists(caixa)) Directory.Delete(caixa, true);
-                Directory.CreateDirectory(caixa);
+                if (Directory.Exists(pastaNova)) Directory.Delete(pastaNova, true);
+                Directory.CreateDirectory(pastaNova);
                 foreach (ZipArchiveEntry entrada in pacote.Entries)
-                    entrada.ExtractToFile(Path.Combine(caixa, entrada.FullName), true);
+                    entrada.ExtractToFile(Path.Combine(pastaNova, entrada.FullName), true);
             }
-            return caixa;
+            return pastaNova;
         }
 
         /// <summary>Roda o Launcher.exe novo com -substituir; ele espera este processo sair.</summary>
-        public static void DispararTroca(String caixa, String root)
+        public static void DispararTroca(String pastaNova, String root)
         {
             Process.Start(new ProcessStartInfo
             {
-                FileName = Path.Combine(caixa, "Launcher.exe"),
+                FileName = Path.Combine(pastaNova, "Launcher.exe"),
                 Arguments = "-substituir " + Process.GetCurrentProcess().Id + " \"" + Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + "\"",
-                WorkingDirectory = caixa,
+                WorkingDirectory = pastaNova,
                 UseShellExecute = false,
             });
         }

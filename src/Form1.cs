@@ -50,7 +50,7 @@ namespace Launcher
 
         private string Root = AppDomain.CurrentDomain.BaseDirectory;
 
-        int timer = 8;
+        int contagem = 8;
         private decimal versionlocal;
 
         private volatile bool instalando;
@@ -318,11 +318,11 @@ namespace Launcher
         private bool TrocarLauncherSePreciso(System.Xml.Linq.XDocument doc, string tmpDir)
         {
             if (doc.Root == null) return false;
-            System.Xml.Linq.XElement llauncher = doc.Root.Elements("launcher").FirstOrDefault();
-            if (llauncher == null) return false;
-            System.Xml.Linq.XElement xv = llauncher.Element("version");
-            System.Xml.Linq.XElement xf = llauncher.Element("file");
-            System.Xml.Linq.XElement xh = llauncher.Element("sha256");
+            System.Xml.Linq.XElement bloco = doc.Root.Elements("launcher").FirstOrDefault();
+            if (bloco == null) return false;
+            System.Xml.Linq.XElement xv = bloco.Element("version");
+            System.Xml.Linq.XElement xf = bloco.Element("file");
+            System.Xml.Linq.XElement xh = bloco.Element("sha256");
             /* instructions only, without a package, there is nothing to switch to */
             if (xv == null || xf == null || xh == null)
                 return false;
@@ -378,8 +378,8 @@ namespace Launcher
                 }
 
                 instalando = true;
-                string box;
-                try { box = Atualizador.PrepararTrocaDoLauncher(zipTmp, Root); }
+                string pastaNova;
+                try { pastaNova = Atualizador.PrepararTrocaDoLauncher(zipTmp, Root); }
                 finally { instalando = false; }
                 TryDelete(zipTmp);
 
@@ -388,7 +388,7 @@ namespace Launcher
 
                 Diario.Escrever("launcher: disparando a troca para a v" + lv);
                 estado.Status = "REINICIANDO O LAUNCHER";
-                Atualizador.DispararTroca(box, Root);
+                Atualizador.DispararTroca(pastaNova, Root);
                 return true;
             }
             catch (System.Exception ex)
@@ -518,7 +518,7 @@ namespace Launcher
                 }
                 estado.Status = "ABRINDO O JOGO";
             }
-            else if (timer-- >= 0)
+            else if (contagem-- >= 0)
             {
                 /* contagem antes de abrir o jogo */
                 if (!string.IsNullOrEmpty(estado.Aviso))
