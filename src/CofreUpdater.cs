@@ -167,7 +167,7 @@ namespace Launcher
             SafePath(root, path.Substring(BasePath(root).Length + 1));
             FileStream stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
             FileInformation info;
-            if (!GetFileInformationByHandle(stream.SafeFileHandle, out info) || info.Links != 1U || (info.Attributes & 0x400U) != 0U)
+            if (!GetFileInformationByHandle(stream.SafeFileHandle, out info) || info.Links != 1U || (info.Attributes & (UInt32)FileAttributes.ReparsePoint) != 0U)
             {
                 stream.Dispose();
                 throw new UpdateException("Arquivo de staging com link invalido.");
@@ -467,8 +467,7 @@ namespace Launcher
             }
             if (local != null)
             {
-                HashSet<String> keep = new HashSet<String>(catalog.Entries.Select(e => e.Name), StringComparer.OrdinalIgnoreCase);
-                foreach (Entry old in local.Entries.Where(e => e.Name.StartsWith("pack/") && !keep.Contains(e.Name)))
+                foreach (Entry old in local.Entries.Where(e => e.Name.StartsWith("pack/") && !current.Contains(e.Name)))
                 {
                     String oldPath = SafePath(root, old.Name);
                     if (File.Exists(oldPath))
